@@ -72,10 +72,10 @@ namespace SqlScripter
             // Index validation runs on its own and returns before any config or step file is read.
             if (autoReplace)
             {
-                // loop each subfolder under scripts that holds split files and validate its index
-                var rootpath = Path.Combine(path, "scripts");
+                // loop each subfolder under Scripts that holds split files and validate its index
+                var rootpath = Path.Combine(path, "Scripts");
                 // The +1 also skips the path separator, so Substring(n) prints the folder relative
-                // to "scripts".
+                // to "Scripts".
                 var n = rootpath.Length + 1;
                 var files = Directory.GetFiles(rootpath, "*.split", SearchOption.AllDirectories);
                 foreach (var file in files)
@@ -194,11 +194,11 @@ namespace SqlScripter
         {
             MessageBox.Show("Incorrect syntax:\n\n" +
                             "   SqlScripterCmd <stepname> [/cleanup] [/cs]\n" +
-                            "   SqlScripterCmd [/validateIndexFile]\n" +
+                            "   SqlScripterCmd [/validateIndexFiles]\n" +
                             "   /cleanup            Remove log files\n" +
                             "   /cs                 Use case sensitive file names\n" +
                             "   /Y                  Skip user validation\n" +
-                            "   /validateIndexFile  Validate if the index files are correct\n");
+                            "   /validateIndexFiles Validate if the index files are correct\n");
         }
 
         #endregion Methods

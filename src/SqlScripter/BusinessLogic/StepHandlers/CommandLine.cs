@@ -98,7 +98,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
 			Process process = new Process();
 			// The first word is a tool name resolved under Scripts\SupportTools; the rest is
 			// passed as arguments.
-			process.StartInfo.FileName = Path.Combine("Scripts\\SupportTools", commandLineParts[0]);
+			process.StartInfo.FileName = Path.Combine("Scripts", "SupportTools", commandLineParts[0]);
 			if (commandLineParts.Length == 2)
 				process.StartInfo.Arguments = commandLineParts[1];
 			
