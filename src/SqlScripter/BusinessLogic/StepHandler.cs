@@ -158,9 +158,8 @@ namespace SqlScripter.BusinessLogic
 			try
 			{
 				conn = new OleDbConnection(string.Format(connectionString, server.Name, server.User, server.Password, databaseName));
-				// OpenAsync is not awaited, so open failures surface later on the task, not in
-				// this catch.
-				conn.OpenAsync();
+				// Opened here, so a failed login is reported by this catch with the server's reason.
+				conn.Open();
 				if (displayInfo)
 				{
 					Logger.ResultAsync(UiStrings.Ok);
@@ -179,7 +178,7 @@ namespace SqlScripter.BusinessLogic
 
 			// A wrapper is returned even when conn is null, so callers receive an object with no
 			// live connection.
-			return new ScripterConnection(conn);
+			return new ScripterConnection(conn) { Database = databaseName, DataSource = server.Name };
 		}
 
 		// Executes an SQL statement that should not return a result set
