@@ -139,7 +139,7 @@ namespace SqlScripter.BusinessLogic
             InternalVerboseInformation(realMessage);
         }
 
-        public static void HtmlErrorDetailAsync(string dbname, string objectType, string objectName, string errorMessage, string sql)
+        public static void HtmlErrorDetailAsync(string dbname, string objectName, string objectType, string errorMessage, string sql)
         {
             if (ErrorLog == null)
             {
@@ -319,7 +319,7 @@ namespace SqlScripter.BusinessLogic
                 InternalVerboseInformation(filename + " --> " + sectionName, true);
                 // The Logs folder for this step file must already exist, or StreamWriter throws.
                 string fullFilename = "Logs\\" + ConfigReader.Config.Name + "\\";
-                fullFilename += filename.Replace("\\", "_");
+                fullFilename += filename.Replace("\\", "_").Replace("/", "_");
 
                 // The file is reopened only when the name changes, in append mode, so repeated
                 // calls go to one open writer.

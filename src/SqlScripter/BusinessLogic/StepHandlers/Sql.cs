@@ -164,8 +164,8 @@ namespace SqlScripter.BusinessLogic.StepHandlers
     private static void WriteSqlToRetry(String dbName)
     {
       List<RetryInfo> failedOntDb = retryQueue.Where(t => (t.Db != null && t.Db.Name == dbName) || (t.Db == null && dbName == "master")).ToList();
-      String path = @"Scripts\[" + dbName + @"]";
-      String filename = path + @"\RETRY_ERRORS.sql";
+      String path = Path.Combine("Scripts", "[" + dbName + "]");
+      String filename = Path.Combine(path, "RETRY_ERRORS.sql");
       if (failedOntDb.Any())
       {
         if (!Directory.Exists(path))
