@@ -281,8 +281,9 @@ namespace SqlScripter.BusinessLogic.StepHandlers
 
     private ServerConnectionInfo GetServer(String parameters)
     {
-      // Prefixes are checked on the whole parameter, then on the file name after a backslash;
+      // Prefixes are checked on the whole parameter, then on the file name after a \ or /;
       // anything else defaults to the target server.
+      parameters = parameters.Replace('/', '\\');
       if (parameters.StartsWith("source_", StringComparison.InvariantCultureIgnoreCase)) return ConfigReader.Config.Source;
       if (parameters.StartsWith("target_", StringComparison.InvariantCultureIgnoreCase)) return ConfigReader.Config.Target;
       if (parameters.IndexOf("\\source_", 0, StringComparison.InvariantCultureIgnoreCase) != -1) return ConfigReader.Config.Source;
