@@ -1,0 +1,4 @@
+CREATE OR REPLACE VIEW customer_names AS SELECT name FROM customer
+GO
+DO $$ BEGIN RAISE NOTICE 'customer_names is ready in %', current_database(); END $$
+GO
