@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SqlScripter.BusinessEntity;
+using SqlScripter.BusinessLogic;
+using SqlScripter.BusinessLogic.StepHandlers;
+using Xunit;
+
+namespace SqlScripter.Tests
+{
+    /// <summary>
+    /// The rules the jobs rest on, called in the program's own assembly.
+    /// </summary>
+    public class RuleTests
+    {
+        [Theory]
+        [InlineData("on and yes", true)]
+        [InlineData("on AND off", false)]
+        [InlineData("on,missing", false)]
+        [InlineData("on;yes", true)]
+        [InlineData("!on", false)]
+        [InlineData("not yes", true)]
+        public void NeedsExecutionHoldsWhenEveryFlagHolds(string flags, bool expected)
+        {
+            ConfigReader.Config = new Config
+            {
+                Settings = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase)
+                {
+                    { "on", "True" }, { "yes", "anything" }, { "off", "false" },
+                },
+            };
+
+            Assert.Equal(expected, new CreateFolder().NeedsExecution(new Step { Name = "s", Flags = flags }));
+        }
+
+        [Theory]
+        [InlineData("USE [db]", true)]
+        [InlineData("  -- header\n/* block\n comment */\n\tuse x", true)]
+        [InlineData("/* unclosed use x", false)]
+        [InlineData("SELECT 1 -- USE x", false)]
+        public void SqlStartWithSkipsLeadingComments(string sql, bool expected)
+        {
+            Assert.Equal(expected, SqlUtil.SqlStartWith(sql, "USE "));
+        }
+
+        [Fact]
+        public void FolderManagerMatchesNamesIgnoringCaseUnlessCaseSensitive()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "folders-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "Scripts"));
+            File.WriteAllText(Path.Combine(root, "Scripts", "b.SQL"), "b");
+            File.WriteAllText(Path.Combine(root, "Scripts", "A.sql"), "a");
+            File.WriteAllText(Path.Combine(root, "Scripts", "c.txt"), "c");
+            try
+            {
+                FolderManager.IsCaseSensitive = false;
+                Assert.Equal(new[] { "A.sql", "b.SQL" }, Array.ConvertAll(FolderManager.GetFiles(root + "\\scripts", "*.sql", SearchOption.TopDirectoryOnly), Path.GetFileName));
+                Assert.Equal("b", FolderManager.ReadAllText(root + "\\SCRIPTS\\B.sql", false));
+                Assert.Null(FolderManager.ReadAllText(root + "/Scripts/none.sql", false));
+                Assert.Throws<FileNotFoundException>(() => FolderManager.ReadAllText(root + "/Scripts/none.sql", true));
+
+                FolderManager.IsCaseSensitive = true;
+                Assert.Equal(new[] { "A.sql" }, Array.ConvertAll(FolderManager.GetFiles(root + "/Scripts", "*.sql", SearchOption.TopDirectoryOnly), Path.GetFileName));
+                Assert.Null(FolderManager.ReadAllText(root + "/Scripts/B.sql", false));
+                Assert.Throws<DirectoryNotFoundException>(() => FolderManager.GetFiles(root + "/scripts", "*.sql", SearchOption.TopDirectoryOnly));
+            }
+            finally
+            {
+                FolderManager.IsCaseSensitive = false;
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
