@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SqlScripter.BusinessEntity;
 using SqlScripter.BusinessLogic;
 using SqlScripter.BusinessLogic.StepHandlers;
@@ -68,6 +69,33 @@ namespace SqlScripter.Tests
             {
                 FolderManager.IsCaseSensitive = false;
                 Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void FileLoggerWritesTimedActionLinesToOneFile()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "filelogger-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                FileLogger.StartLogger(folder);
+                var copy = FileLogger.LogActionInProgress("Copy tables");
+                FileLogger.LogActionResult(copy, 1234);
+                FileLogger.LogInfo("Halfway");
+                FileLogger.LogActionInProgress("sales", "Load rows");
+                FileLogger.StopLogger();
+
+                var lines = File.ReadAllLines(Directory.GetFiles(folder).Single());
+                Assert.Equal(5, lines.Length);
+                Assert.Matches(@"^\d\d:\d\d:\d\d Copy tables$", lines[0]);
+                Assert.Matches(@"^\d\d:\d\d:\d\d Copy tables +:  1,234 \(\d+ ms\)$", lines[1]);
+                Assert.EndsWith(" Halfway", lines[2]);
+                Assert.EndsWith(" sales: Load rows", lines[3]);
+                Assert.Matches(@" Load rows +: Unfinished \(\d+ ms\)$", lines[4]);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }

@@ -55,7 +55,7 @@ namespace SqlScripter.Tests
         /// </summary>
         public string Run(params string[] args)
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlScripterCmd.exe");
+            var exe = Path.Combine(Path.GetDirectoryName(typeof(WorkFolder).Assembly.Location), "SqlScripterCmd.exe");
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 WorkingDirectory = Root,
