@@ -4,7 +4,7 @@
 # Logins: scripter_admin (superuser, the SQL Server sysadmin) and scripter_user (not), each with
 # its name as password; databases: master, holding is_srvrolemember, and the example's sales, hr.
 set -e
-if ! command -v pg_ctlcluster >/dev/null; then
+if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
