@@ -1,6 +1,5 @@
 // Stand-in for System.Data.OleDb.OleDbConnection, which Mono does not implement: the program's
 // SQL Server connection string is read and the work is handed to PostgreSQL through Npgsql.
-using System.Data;
 using System.Data.Common;
 using Npgsql;
 

@@ -26,7 +26,6 @@ namespace SqlScripter.Tests
                 Assert.Equal(passes, folder.Exists("Reached"));
             }
         }
-    
 
         [Fact]
         public void SqlStepRunsAFolderOfScriptsPerDatabaseIntoItsOutputFile()
