@@ -372,6 +372,7 @@ namespace SqlScripter.BusinessLogic
                 currentOutputFileStreamWriter.Close();
                 currentOutputFileStreamWriter.Dispose();
                 currentOutputFileStreamWriter = null;
+                currentOutputFile = null;
             }
         }
 
