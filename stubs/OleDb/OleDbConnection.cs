@@ -27,6 +27,8 @@ namespace System.Data.OleDb
                 Username = Value(oleDb, "User Id") ?? Environment.UserName,
                 Password = Value(oleDb, "Password"),
                 ApplicationName = Value(oleDb, "Application Name"),
+                // Each connection is a session of its own that ends when it is disposed.
+                Pooling = false,
             };
             connection = new NpgsqlConnection(postgres.ConnectionString);
             connection.Notice += (sender, e) =>

@@ -37,14 +37,18 @@ namespace SqlScripter.Tests
                 folder.Write("Scripts/Load/01_items.sql", "CREATE TABLE item (name text)\nGO\nINSERT INTO item VALUES ('$(Prefix)-' || current_database()), ('$(Prefix)-second')\ngo\n");
                 folder.Write("Scripts/Load/02_list.sql", "SELECT name, 'second column' FROM item ORDER BY name\nGO\nSELECT 'last'\n");
                 folder.Write("Scripts/notice.sql", "DO $$ BEGIN RAISE NOTICE 'notice from %', current_database(); END $$");
+                folder.Write("Scripts/sessions.sql", "SELECT count(*) FROM pg_stat_activity WHERE application_name = 'SQL Migration' AND datname = current_database()");
                 folder.Steps("<step name=\"Load\" type=\"Sql\" params=\"Scripts/Load/*.sql -> Out_%db%.txt\" />" +
-                             "<step name=\"Notice\" type=\"Sql\" params=\"Scripts/notice.sql\" />");
+                             "<step name=\"Notice\" type=\"Sql\" params=\"Scripts/notice.sql\" />" +
+                             "<step name=\"Sessions\" type=\"Sql\" params=\"Scripts/sessions.sql -> Sessions_%db%.txt\" />");
 
                 folder.Run("Migration", "/Y");
 
                 Assert.Equal(new[] { "pre-second", "pre-sst_sql_one", "last" }, File.ReadAllLines(Path.Combine(folder.Root, "Out_one.txt")));
                 Assert.Equal(new[] { "pre-second", "pre-sst_sql_two", "last" }, File.ReadAllLines(Path.Combine(folder.Root, "Out_two.txt")));
                 Assert.Contains("notice from master", folder.Read("Logs/Migration/Migration_Verbose.log"));
+                // The Load step's sessions ended with it: only the counting session is left.
+                Assert.Equal(new[] { "1" }, File.ReadAllLines(Path.Combine(folder.Root, "Sessions_one.txt")));
             }
         }
 

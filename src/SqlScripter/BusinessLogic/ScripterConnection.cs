@@ -80,6 +80,8 @@ namespace SqlScripter.BusinessLogic
 		{
 			if (!_disposed)
 			{
+				if (disposing && conn != null)
+					conn.Dispose();
 				_disposed = true;
 			}
 		}
