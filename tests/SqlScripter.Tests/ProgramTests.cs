@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace SqlScripter.Tests
@@ -46,15 +47,20 @@ namespace SqlScripter.Tests
         {
             using (var folder = new WorkFolder())
             {
-                folder.Write("Scripts/SupportTools/greet.sh", "#!/bin/sh\necho \"tool saw $1\"\n");
+                folder.Write("Scripts/SupportTools/greet.sh", "#!/bin/sh\necho \"tool saw $1\"\necho \"$1\" >> seen.txt\n");
                 Process.Start("chmod", "+x " + Path.Combine(folder.Root, "Scripts/SupportTools/greet.sh")).WaitForExit();
-                folder.Steps("<step name=\"Greet\" type=\"CommandLine\" params=\"greet.sh %db%\" logOutput=\"true\" />");
+                folder.Steps("<step name=\"Greet\" type=\"CommandLine\" params=\"greet.sh %db%\" logOutput=\"true\" />" +
+                             "<step name=\"Unlimited\" type=\"CommandLine\" params=\"greet.sh %db%\" parallelism=\"0\" />" +
+                             "<step name=\"Next\" type=\"CreateFolder\" params=\"Reached\" />");
 
                 folder.Run("Migration", "/Y");
 
                 var log = folder.Read("Logs/Migration.log");
                 Assert.Contains("tool saw one", log);
                 Assert.Contains("tool saw two", log);
+                // parallelism 0 runs one tool per database, then the run goes on.
+                Assert.Equal(new[] { "one", "one", "two", "two" }, File.ReadAllLines(Path.Combine(folder.Root, "seen.txt")).OrderBy(line => line));
+                Assert.True(folder.Exists("Reached"));
             }
         }
 

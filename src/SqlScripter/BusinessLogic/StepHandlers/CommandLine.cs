@@ -27,7 +27,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
 			else if (step.Parallelism == -1)
 				parallelism = 3;
 			else if (step.Parallelism == 0)
-				parallelism = int.MaxValue;
+				parallelism = ConfigReader.Config.Databases.Count;
 			else
 				parallelism = step.Parallelism;
 
