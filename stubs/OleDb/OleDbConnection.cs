@@ -68,7 +68,7 @@ namespace System.Data.OleDb
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => connection.BeginTransaction(isolationLevel);
 
-        protected override DbCommand CreateDbCommand() => connection.CreateCommand();
+        protected override DbCommand CreateDbCommand() => new OleDbCommand(connection.CreateCommand());
 
         protected override void Dispose(bool disposing)
         {

@@ -53,6 +53,21 @@ namespace SqlScripter.Tests
         }
 
         [Fact]
+        public void PerDatabaseScriptOpeningWithUseMasterRunsOnMaster()
+        {
+            using (var folder = new WorkFolder())
+            {
+                folder.Write("Scripts/where.sql", "USE master\nGO\nSELECT current_database()\n");
+                folder.Steps("<step name=\"Where\" type=\"Sql\" params=\"Scripts/where.sql -> Where_%db%.txt\" />");
+
+                folder.Run("Migration", "/Y");
+
+                Assert.Equal(new[] { "master" }, File.ReadAllLines(Path.Combine(folder.Root, "Where_one.txt")));
+                Assert.Equal(new[] { "master" }, File.ReadAllLines(Path.Combine(folder.Root, "Where_two.txt")));
+            }
+        }
+
+        [Fact]
         public void FailedBatchUnderContinueOnErrorIsReportedAndTheRunGoesOn()
         {
             WorkFolder.CreateDatabases("sst_err_one");
