@@ -2,7 +2,8 @@
 # Server side of the SQL Server stand-in (see OleDbConnection.cs): starts this machine's
 # PostgreSQL cluster and prepares what README, example and tests use. Safe to run again.
 # Logins: scripter_admin (superuser, the SQL Server sysadmin) and scripter_user (not), each with
-# its name as password; databases: master, holding is_srvrolemember, and the example's sales, hr.
+# its name as password; the user who runs this script (superuser, for integrated security);
+# databases: master, holding is_srvrolemember, and the example's sales, hr.
 set -e
 if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
   apt-get update
@@ -13,7 +14,7 @@ pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main
 
 psql() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -q "$@"; }
 
-psql <<'SQL'
+psql -v login="$(id -un)" <<'SQL'
 DO $$
 BEGIN
   IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = 'scripter_admin') THEN
@@ -24,6 +25,9 @@ BEGIN
   END IF;
 END
 $$;
+SELECT format('CREATE ROLE %I LOGIN SUPERUSER', :'login')
+WHERE NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = :'login')
+\gexec
 SELECT format('CREATE DATABASE %I', name)
 FROM unnest(ARRAY['master', 'sales', 'hr']) AS name
 WHERE NOT EXISTS (SELECT 1 FROM pg_database WHERE datname = name)

@@ -13,6 +13,7 @@ namespace SqlScripter.Tests
         [InlineData(WorkFolder.User, null, "", false, "The user provided is not in the SysAdmin Role")]
         [InlineData(WorkFolder.User, null, "ignoreSourceSysadminError = true", true, "The user provided is not in the SysAdmin Role")]
         [InlineData(WorkFolder.Admin, "wrong", "", false, "Error connection to server: 28P01: password authentication failed")]
+        [InlineData(null, null, "", true, "Connecting to server [" + WorkFolder.SocketFolder + "] using integrated security")]
         public void TestConnectivityNeedsBothLoginsToBeSysadmin(string sourceLogin, string sourcePassword, string parameters, bool passes, string message)
         {
             using (var folder = new WorkFolder(sourceLogin: sourceLogin, sourcePassword: sourcePassword))

@@ -14,6 +14,8 @@ namespace SqlScripter.Tests
     {
         public const string Admin = "scripter_admin";
         public const string User = "scripter_user";
+        /// <summary>A source login of null writes a source with no user: integrated security over this socket folder.</summary>
+        public const string SocketFolder = "/var/run/postgresql";
 
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "scripter-" + Guid.NewGuid().ToString("N"));
 
@@ -21,7 +23,8 @@ namespace SqlScripter.Tests
             string sourceLogin = Admin, string sourcePassword = null, string targetLogin = Admin)
         {
             Write("config.xml", "<configuration>" +
-                $"<source name=\"localhost\" user=\"{sourceLogin}\" password=\"{sourcePassword ?? sourceLogin}\" />" +
+                (sourceLogin == null ? $"<source name=\"{SocketFolder}\" />"
+                    : $"<source name=\"localhost\" user=\"{sourceLogin}\" password=\"{sourcePassword ?? sourceLogin}\" />") +
                 $"<target name=\"localhost\" user=\"{targetLogin}\" password=\"{targetLogin}\" />" +
                 $"<dbs>{databases}</dbs><settings>{settings}</settings></configuration>");
             Write("Scripts/Version.txt", "Test plan");
