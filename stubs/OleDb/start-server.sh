@@ -10,7 +10,11 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
 version=$(ls /etc/postgresql | sort -n | tail -n 1)
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+# The machine may be starting the same cluster itself: a start that loses that race may fail, and a
+# cluster that reports running may not yet take connections, so wait until it does.
+ready() { for _ in $(seq 30); do pg_isready -q && return; sleep 1; done; return 1; }
+pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start || true
+ready || { pg_ctlcluster "$version" main restart; ready; }
 
 psql() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -q "$@"; }
 
