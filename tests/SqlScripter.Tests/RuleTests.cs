@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using SqlScripter.BusinessEntity;
 using SqlScripter.BusinessLogic;
 using SqlScripter.BusinessLogic.StepHandlers;
@@ -69,6 +70,33 @@ namespace SqlScripter.Tests
             {
                 FolderManager.IsCaseSensitive = false;
                 Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public async Task LoggerStopsWhenAScriptLogCannotBeWritten()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "logger-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                Logger.FileLogFileName = Path.Combine(folder, "run.log");
+                Logger.VerboseFileLogFileName = Path.Combine(folder, "run_Verbose.log");
+                Logger.ErrorLogFileName = Path.Combine(folder, "run_Errors.htm");
+                // The script logs go under Logs/<name>/, which does not exist here.
+                ConfigReader.Config = new Config { Name = Path.GetFileName(folder) + "/none" };
+                Logger.Start();
+                Logger.LogFileAsync("Scripts/a.sql", "batch 1", "SELECT 1");
+                Logger.LogFileAsync("Scripts/a.sql", "batch 2", "SELECT 2");
+                Logger.InformationAsync("after the failed write");
+
+                var stop = Task.Run(() => Logger.Stop());
+                Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(30000)));
+                Assert.Contains("after the failed write", File.ReadAllText(Logger.FileLogFileName));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
 

@@ -119,9 +119,6 @@ namespace SqlScripter.BusinessLogic
                 realMessage = string.Format(message, args);
             }
             ResultAsync(ConsoleColor.DarkYellow, realMessage);
-            // ResultAsync already queues this message for the file log, so it is logged twice, the
-            // second time without the leading space.
-            InternalVerboseInformation(realMessage);
         }
 
         public static void ErrorAsync(string message, params object[] args)
@@ -136,7 +133,6 @@ namespace SqlScripter.BusinessLogic
                 realMessage = string.Format(message, args);
             }
             ResultAsync(ConsoleColor.Red, realMessage);
-            InternalVerboseInformation(realMessage);
         }
 
         public static void HtmlErrorDetailAsync(string dbname, string objectName, string objectType, string errorMessage, string sql)
@@ -414,7 +410,15 @@ namespace SqlScripter.BusinessLogic
             {
                 if (LogSingleFileQueue.TryDequeue(out var actionFunc))
                 {
-                    actionFunc();
+                    // A script log that cannot be written is reported, and the queue goes on.
+                    try
+                    {
+                        actionFunc();
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorAsync(ex.Message);
+                    }
                 }
                 else
                 {
@@ -436,23 +440,22 @@ namespace SqlScripter.BusinessLogic
             // otherwise wait on loops that never end.
             int pending = LogAsyncQueue.Count + LogSingleFileQueue.Count;
             var t = new[] { LogAsyncQueueConsumer , LogSingleFileQueueConsumer };
-            // When nothing is pending on entry the loop is skipped and the running flags stay
-            // true, so the consumer tasks keep polling.
             while (pending > 0)
             {
                 Task.WaitAll(t, 5000);
                 pending = LogAsyncQueue.Count + LogSingleFileQueue.Count;
                 if (pending == 0)
                 {
-                    LogAsyncQueueConsumerRunning = false;
-                    LogSingleFileQueueConsumerRunning = false;
                     break;
                 }
                 FastConsole.WriteLine("Writing files: " + pending.ToString("n0") + " pending operations");
             }
+            LogAsyncQueueConsumerRunning = false;
+            LogSingleFileQueueConsumerRunning = false;
+            Task.WaitAll(t);
 
-            // Writers are closed only after the queues drain, so queued writes do not hit a closed
-            // writer.
+            // Writers are closed only after the consumers end, so a write still in hand does not
+            // hit a closed writer.
             if (ErrorLog != null)
             {
                 ErrorLog.WriteLine("</table></body></html>");
