@@ -88,15 +88,21 @@ namespace SqlScripter.Tests
         [Fact]
         public void RetryErrorsRerunsFailedScriptsAndKeepsTheRetryFilesInStep()
         {
-            WorkFolder.CreateDatabases("sst_retry_one", "sst_retry_two");
-            using (var folder = new WorkFolder("<db name=\"one\" targetName=\"sst_retry_one\" /><db name=\"two\" targetName=\"sst_retry_two\" />"))
+            WorkFolder.CreateDatabases("sst_retry_one", "sst_retry_two", "sst_retry_source");
+            using (var folder = new WorkFolder("<db name=\"one\" sourceName=\"sst_retry_source\" targetName=\"sst_retry_one\" />" +
+                "<db name=\"two\" sourceName=\"sst_retry_source\" targetName=\"sst_retry_two\" />"))
             {
                 folder.Write("Scripts/one/a_view.sql", "CREATE VIEW later_view AS SELECT n FROM later_table");
                 folder.Write("Scripts/one/b_table.sql", "CREATE TABLE later_table (n integer)");
                 folder.Write("Scripts/one/c_broken.sql", "SELECT n FROM no_such_table");
                 folder.Write("Scripts/two/a_fine.sql", "SELECT 1");
                 folder.Write("Scripts/[two]/RETRY_ERRORS.sql", "--left by an earlier run");
+                // A source script is retried on the source server, in its source database.
+                folder.Write("Scripts/source_one/a_view.sql", "CREATE VIEW source_view AS SELECT n FROM source_table");
+                folder.Write("Scripts/source_one/b_table.sql", "CREATE TABLE source_table (n integer)");
+                folder.Write("Scripts/source_two/a_fine.sql", "SELECT 1");
                 folder.Steps("<step name=\"Objects\" type=\"Sql\" params=\"Scripts/%db%/*.sql\" continueOnError=\"true\" />" +
+                             "<step name=\"Source objects\" type=\"Sql\" params=\"Scripts/source_%db%/*.sql\" continueOnError=\"true\" />" +
                              "<step name=\"Retry\" type=\"Sql\" params=\"RETRY_ERRORS\" continueOnError=\"true\" />");
 
                 folder.Run("Migration", "/Y");
@@ -104,6 +110,7 @@ namespace SqlScripter.Tests
                 var retry = folder.Read("Scripts/[one]/RETRY_ERRORS.sql");
                 Assert.Contains("no_such_table", retry);
                 Assert.DoesNotContain("later_view", retry);
+                Assert.DoesNotContain("source_view", retry);
                 Assert.False(folder.Exists("Scripts/[two]/RETRY_ERRORS.sql"));
             }
         }

@@ -23,6 +23,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
       public String FileName;
       public String Sql;
       public Database Db;
+      public ServerConnectionInfo Server;
     }
     /// <summary>
     /// Static, so failures queued by earlier steps stay available to a later RETRY_ERRORS step in
@@ -77,9 +78,14 @@ namespace SqlScripter.BusinessLogic.StepHandlers
     {
       Boolean forEachDb = HasForEachDb(step.Params);
       ServerConnectionInfo server = GetServer(step.Params);
-      // Checked before the arrow split, so RETRY_ERRORS takes no output file and always runs
-      // against the server picked from its own text, which is the target.
-      if (step.Params == "RETRY_ERRORS") return ExecuteRetryAsync(server) || step.ContinueOnError;
+      // Checked before the arrow split, so RETRY_ERRORS takes no output file; each script is rerun
+      // on the server it failed on.
+      if (step.Params == "RETRY_ERRORS")
+      {
+        Boolean retried = ExecuteRetryAsync() || step.ContinueOnError;
+        ReleaseCachedConnections();
+        return retried;
+      }
       String[] input = step.Params.Trim().Split(new String[] { "->" }, StringSplitOptions.None);
       if (input.Length > 2)
       {
@@ -119,7 +125,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
     /// on later ones get another chance. Example: 5 queued, 2 succeed, then 3 remain and another
     /// pass runs; if all 3 fail again the loop stops.
     /// </summary>
-    private Boolean ExecuteRetryAsync(ServerConnectionInfo server)
+    private Boolean ExecuteRetryAsync()
     {
       int queueSize;
       do
@@ -133,7 +139,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
         {
           queuePosition++;
           string batchId = string.Format($"{queuePosition:n0}/{queueSize:n0} ");
-          if (!ExecuteSqlScriptPerBatchAsync(info.FileName, null, true, server, info.Db, info.Sql, batchId))
+          if (!ExecuteSqlScriptPerBatchAsync(info.FileName, null, true, info.Server, info.Db, info.Sql, batchId))
           {
             stillFailed.Add(info);
           }
@@ -254,7 +260,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
             // Only queued when no output file is involved, since a retry writes no output.
             if (!success1 && continueOnError && outputFile == null)
             {
-              EnqueueForRetryAsync(sqlFile, script, database);
+              EnqueueForRetryAsync(sqlFile, script, database, server);
             }
             success &= success1;
           }
@@ -264,7 +270,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
           Boolean success1 = ExecuteSqlScriptPerBatchAsync(sqlFile, outputFile, continueOnError, server, db, sqlScript, totalFiles == 1 ? "" : string.Format($"{fileIndex:n0}/{totalFiles:n0} "));
           if (!success1 && continueOnError && outputFile == null)
           {
-            EnqueueForRetryAsync(sqlFile, sqlScript, db);
+            EnqueueForRetryAsync(sqlFile, sqlScript, db, server);
           }
           success &= success1;
         }
@@ -273,10 +279,10 @@ namespace SqlScripter.BusinessLogic.StepHandlers
       return success || continueOnError;
     }
 
-    private void EnqueueForRetryAsync(String filename, String sqlScript, Database db)
+    private void EnqueueForRetryAsync(String filename, String sqlScript, Database db, ServerConnectionInfo server)
     {
       Logger.InformationAsync("Enqueued for retry: " + filename);
-      retryQueue.Enqueue(new RetryInfo { FileName = filename, Sql = sqlScript, Db = db });
+      retryQueue.Enqueue(new RetryInfo { FileName = filename, Sql = sqlScript, Db = db, Server = server });
     }
 
     private ServerConnectionInfo GetServer(String parameters)
