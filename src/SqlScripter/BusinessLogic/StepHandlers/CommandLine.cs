@@ -142,7 +142,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
 				process.ErrorDataReceived -= errorHandler;
 			}
 
-			if (async)
+			if (!async)
 			{
 				if (dbName == null)
 					Logger.InformationAsync(UiStrings.FinishedExecutingCommand);
@@ -150,6 +150,7 @@ namespace SqlScripter.BusinessLogic.StepHandlers
 					Logger.InformationAsync(UiStrings.FinishedExecutingCommandForDb, dbName);
 			}
 
+			process.Dispose();
 			return true;
 		}
 
