@@ -62,6 +62,8 @@ namespace SqlScripter.BusinessLogic
 
 		internal IDbCommand GetDbCommand(string sql)
 		{
+			if (conn == null)
+				throw new InvalidOperationException(string.Format(UiStrings.ConnectivityError, DataSource));
 			var cmd = conn.CreateCommand();
 			cmd.CommandText = sql;
 			cmd.CommandType = CommandType.Text;
