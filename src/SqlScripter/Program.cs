@@ -109,7 +109,8 @@ namespace SqlScripter
                 if (!ConfigReader.ReadSteps(Path.Combine(path + "\\Scripts", stepname + ".xml")))
                 {
                     // A failed step read breaks into an attached debugger before exiting.
-                    System.Diagnostics.Debugger.Break();
+                    if (System.Diagnostics.Debugger.IsAttached)
+                        System.Diagnostics.Debugger.Break();
                     return;
                 }
             }
